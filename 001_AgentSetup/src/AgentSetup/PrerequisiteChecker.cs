@@ -1,0 +1,617 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Principal;
+using System.IO;
+using System.IO.Compression;
+
+namespace AgentSetup
+{
+    /// <summary>
+    /// Each check returns its own status object and reports failures in Error instead of throwing.
+    /// Only GetAdminShareLocalPath returns a plain value.
+    /// </summary>
+    class PrerequisiteChecker
+    {
+        private string userName = string.Empty;
+        private string password = string.Empty;
+        private string domainName = string.Empty;
+
+        private string remoteOsArchitecture = string.Empty;
+
+        private PrerequisiteChecker()
+        {
+
+        }
+
+        /// <summary>
+        /// The credentials are kept for the lifetime of the instance and reused by every check that
+        /// connects to the host.
+        /// </summary>
+        internal PrerequisiteChecker(string domainUserName, string domainpwd, string domainName)
+        {
+            userName = domainUserName;
+            password = domainpwd;
+            this.domainName = domainName;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckDnsLookup(string hostName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            try
+            {
+                string info = string.Empty;
+                // Success needs both a true return and non-empty resolved text. Anything else
+                // reports the same failure message.
+                if (SystemInfo.TryResolveDomainHost(hostName, out info))
+                {
+                    if (!string.IsNullOrEmpty(info))
+                    {
+                        dstatusC.Status = true;
+                        dstatusC.Info = info;
+                    }
+                    else
+                    {
+                        dstatusC.Error = "DNS lookup failed.";
+                    }
+                }
+                else
+                {
+                    dstatusC.Error = "DNS lookup failed.";
+                }
+            }
+            catch (Exception ex)
+            {
+                dstatusC.Error = "DNS lookup failed. \n" + ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckPingReachable(string hostName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC= new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+
+            try
+            {
+                System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
+                // Timeout in milliseconds, so an unreachable host blocks this call for up to 5
+                // seconds.
+                int timeout = 5000;
+                System.Net.NetworkInformation.PingReply reply = pingSender.Send(hostName, timeout);
+
+                if (reply != null)
+                {
+                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                    {
+                        if (reply.Options != null)
+                        {
+                            int ttl = reply.Options.Ttl;
+                            // Accepts only a reply TTL above 64 and at most 128, so a host whose
+                            // reply arrives with TTL 64 or less, or above 128, is rejected as not
+                            // Windows. For example, 128 passes, and 120 passes after eight hops.
+                            if (ttl > 64 && ttl <= 128)
+                            {
+                                dstatusC.Status = true;
+                            }
+                            else
+                            {
+                                dstatusC.Error = "Only Windows servers are supported for agent installation.";
+                            }
+                        }
+                        else
+                        {
+                            // Without reply options the TTL cannot be checked, so a successful
+                            // ping counts as reachable.
+                            dstatusC.Status = true;
+                        }
+                    }
+                    else
+                    {
+                        dstatusC.Error = reply.Status.ToString();
+                    }
+                }
+                else
+                {
+                    dstatusC.Error = reply.Status.ToString();
+                }
+
+            }
+            catch (Exception Ex)
+            {
+                dstatusC.Error = Ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckTcpWindowsHost(string hostName, int port)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            string notWindowsMessage = "Only Windows computers/hosts are supported for agent installation.";
+
+            try
+            {
+                // The constructor connects at once, so an unreachable port or a refused connection
+                // surfaces as an exception and its message becomes the error.
+                using (System.Net.Sockets.TcpClient testTcpClient = new System.Net.Sockets.TcpClient(hostName, port))
+                {
+                    // If Client is null, Status stays false and Error stays empty.
+                    if (testTcpClient.Client != null)
+                    {
+                        // This reads the local socket's outgoing TTL, not the remote host's. The
+                        // same 65 to 128 range decides the result.
+                        int ttl = testTcpClient.Client.Ttl;
+                        if (ttl > 64 && ttl <= 128)
+                        {
+                            dstatusC.Status = true;
+                        }
+                        else
+                        {
+                            dstatusC.Error = notWindowsMessage;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                dstatusC.Error = ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckNetworkShareAccess(string hostName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+
+            NetworkShare networkShare = null;
+            UserImpersonation impersonation = null;
+            try
+            {
+                string adminSharedpath = SystemInfo.GetAdminSharePath(hostName);
+                networkShare = new NetworkShare(adminSharedpath, userName, password, domainName);
+                string connErr = networkShare.Connect();
+                if (string.IsNullOrEmpty(connErr))
+                {
+                    dstatusC.Status = true;
+                }
+                else
+                {
+                    // The connection error is kept unless the fallback below proves the share
+                    // readable, and then it is cleared.
+                    dstatusC.Error = connErr;
+
+                    impersonation = new UserImpersonation();
+                    string impersonationError = impersonation.ImpersonateUser(userName, password, domainName);
+
+                    // The fallback counts only if the share directory is actually visible under
+                    // the impersonated identity. A successful logon alone leaves Status false.
+                    if (string.IsNullOrEmpty(impersonationError)) // When Impersonation succeeded
+                    {
+                        if (Directory.Exists(adminSharedpath))
+                        {
+                            dstatusC.Status = true;
+                            dstatusC.Error = string.Empty;
+                        }
+                    }
+                }
+            }
+            catch (Exception Ex)
+            {
+                dstatusC.Error = Ex.Message;
+            }
+            finally
+            {
+                // Cleanup runs on every path. The share is disconnected before the impersonation
+                // is reverted, and the results of both calls are ignored.
+                if (networkShare != null)
+                {
+                    var me = networkShare.Disconnect();
+                    networkShare.Dispose();
+                }
+
+                if (impersonation != null)
+                {
+                    var me = impersonation.RevertImpersonation(); // End impersonation
+                    impersonation.ReleaseResources();
+                }
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteConnection(string hostName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            try
+            {
+                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                string connErr = wmiClient.Connect();
+
+                if (string.IsNullOrEmpty(connErr))
+                {
+                    dstatusC.Status = true;
+                }
+                else
+                {
+                    dstatusC.Error = connErr;
+                }
+            }
+            catch(Exception Ex)
+            {
+                dstatusC.Error = Ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteSystemMatch(string hostName, string serviceName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            try
+            {
+                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                string connErr = wmiClient.Connect();
+
+                if (string.IsNullOrEmpty(connErr))
+                {
+                    // A missing service leaves Error empty with Status false, which separates it
+                    // from a connection failure, where Error is set.
+                    if (wmiClient.ServiceExists(serviceName))
+                    {
+                        dstatusC.Status = true;
+                    }
+                    else
+                    {
+                        dstatusC.Status = false;
+                    }
+                }
+                else
+                {
+                    dstatusC.Error = connErr;
+                }
+            }
+            catch (Exception Ex)
+            {
+                dstatusC.Error = Ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteOperatingSystem(string hostName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            try
+            {
+                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                string connErr = wmiClient.Connect();
+
+                if (string.IsNullOrEmpty(connErr))
+                {
+                    string osArchitecture = string.Empty;
+                    string error = wmiClient.GetOsArchitecture(out osArchitecture);
+                    if (string.IsNullOrEmpty(error))
+                    {
+                        // A null result or the text "unknown" in any casing is treated as failure,
+                        // even when the call itself reported no error.
+                        if (osArchitecture != null && osArchitecture.ToLower() != "unknown")
+                        {
+                            dstatusC.Status = true;
+                            dstatusC.Info = osArchitecture;
+                        }
+                        else
+                        {
+                            dstatusC.Error = "Unknown Error.";
+                        }
+                    }
+                    else
+                    {
+                        dstatusC.Error = error;
+                    }
+                }
+                else
+                {
+                    dstatusC.Error = connErr;
+                }
+            }
+            catch(Exception Ex)
+            {
+                dstatusC.Status = false;
+                dstatusC.Error = Ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteOperatingSystemName(string hostName)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+
+            try
+            {
+                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                string connErr = wmiClient.Connect();
+
+                if (string.IsNullOrEmpty(connErr))
+                {
+                    string osCaption = string.Empty;
+                    string error = wmiClient.GetOsCaption(out osCaption);
+                    if (string.IsNullOrEmpty(error))
+                    {
+                        if (osCaption != null && osCaption.ToLower() != "unknown")
+                        {
+                            dstatusC.Status = true;
+                            dstatusC.Info = osCaption;
+                        }
+                        else
+                        {
+                            dstatusC.Error = "Unknown Error.";
+                        }
+                    }
+                    else
+                    {
+                        dstatusC.Error = error;
+                    }
+
+                }
+                else
+                {
+                    dstatusC.Error = connErr;
+                }
+            }
+            catch (Exception Ex)
+            {
+                dstatusC.Status = false;
+                dstatusC.Error = Ex.Message;
+            }
+            return dstatusC;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckAgentBitness(string hostName, string agentBitness)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+
+            try
+            {
+                // Without a bitness value nothing is compared and no WMI connection is made.
+                if (!string.IsNullOrEmpty(agentBitness))
+                {
+                    WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                    string connErr = wmiClient.Connect();
+
+                    if (string.IsNullOrEmpty(connErr))
+                    {
+                        string osArchitecture = string.Empty;
+                        string error = wmiClient.GetOsArchitecture(out osArchitecture);
+                        if (string.IsNullOrEmpty(error))
+                        {
+                            if (osArchitecture != null && osArchitecture.ToLower() != "unknown")
+                            {
+                                // The detected architecture is stored as soon as it is known, even
+                                // when it does not match the requested bitness.
+                                remoteOsArchitecture = osArchitecture;
+                                // The comparison is exact and case-sensitive, so agentBitness must
+                                // use the same text WMI returns for the architecture.
+                                if (agentBitness.Equals(osArchitecture))
+                                {
+                                    dstatusC.Status = true;
+                                }
+                                else
+                                {
+                                    dstatusC.Error = "We can't install the " + agentBitness + "-bit version of zenroTia agent on " + osArchitecture + "-bit Windows operating system.";
+                                }
+                            }
+                            else
+                            {
+                                dstatusC.Error = "Unknown Error.";
+                            }
+                        }
+                        else
+                        {
+                            dstatusC.Error = error;
+                        }                    
+                    }
+                    else
+                    {
+                        dstatusC.Error = connErr;
+                    }
+                }
+                else
+                {
+                    dstatusC.Error = "Invalid zenroTia Agent bit";
+                }
+            }
+            catch (Exception Ex)
+            {
+                dstatusC.Status = false;
+                dstatusC.Error = Ex.Message;
+            }
+            return dstatusC;
+        }
+        internal string GetAdminShareLocalPath(string hostName)
+        {
+            // This default is returned when the lookup fails, throws, or finds no admin$ entry
+            // with a non-empty path.
+            string localPath = @"C:\Windows";
+
+            try
+            {
+                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                string error = wmiClient.Connect();
+                if (string.IsNullOrEmpty(error))
+                {
+                    System.Collections.Generic.Dictionary<string, string> sharePaths = new System.Collections.Generic.Dictionary<string, string>();
+                    string shareError = wmiClient.GetSharePaths(out sharePaths);
+                    if (string.IsNullOrEmpty(shareError))
+                    {
+                        foreach (var kvp in sharePaths)
+                        {
+                            // The share name is matched after trimming and ignoring case, so "
+                            // ADMIN$ " matches. The first non-empty path found wins.
+                            if (kvp.Key != null && kvp.Key.ToLower().Trim().Equals("admin$"))
+                            {
+                                if (!string.IsNullOrEmpty(kvp.Value))
+                                {
+                                    localPath = kvp.Value.Trim();
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return localPath;
+        }
+
+        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CopyInstallerFiles(List<string> installerFiles, string hostName, string targetFolderName, bool clearExisting)
+        {
+            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+
+            NetworkShare networkShare = null;
+            UserImpersonation impersonation = null;
+            bool updatedSomeFiles = false;
+            try
+            {
+                string adminSharedpath = SystemInfo.GetAdminSharePath(hostName);
+                networkShare = new NetworkShare(adminSharedpath, userName, password, domainName);
+                string connErr = networkShare.Connect();
+                if (string.IsNullOrEmpty(connErr))
+                {
+                    // The flag means the share is usable, and files are only touched when it is
+                    // set. If both connection attempts fail, the method returns with the
+                    // connection error and Status false.
+                    updatedSomeFiles = true;
+                }
+                else
+                {
+                    dstatusC.Error = connErr;
+
+                    impersonation = new UserImpersonation();
+                    string impersonationError = impersonation.ImpersonateUser(userName, password, domainName);
+
+                    if (string.IsNullOrEmpty(impersonationError)) // When Impersonation succeeded
+                    {
+                        if (Directory.Exists(adminSharedpath))
+                        {
+                            updatedSomeFiles = true;
+                            // The earlier connection error is cleared so that a successful copy
+                            // through impersonation reports no error.
+                            dstatusC.Error = string.Empty;
+                        }
+                    }
+                }
+
+                if (updatedSomeFiles)
+                {
+                    // The target folder lives directly under the admin share. For example, host
+                    // "srv1" with folder "Agent" gives the admin share path followed by "\Agent".
+                    string targetDirectory = adminSharedpath + @"\" + targetFolderName;
+                    if (!Directory.Exists(targetDirectory))
+                    {
+                        DirectoryInfo dirIns = Directory.CreateDirectory(targetDirectory);
+                    }
+                    else
+                    {
+                        // When clearExisting is false, files already in the folder stay, and
+                        // copies with the same name are overwritten because the target is opened
+                        // with FileMode.Create.
+                        if (clearExisting)
+                        {
+                            var cleared = SystemInfo.ClearDirectory(targetDirectory);
+                            // remove existing everything       
+                        }
+                    }
+
+                    bool copyFailed = false;
+                    // This check also catches a CreateDirectory call that returned without the
+                    // folder appearing, and turns that case into an exception.
+                    if (Directory.Exists(targetDirectory))
+                    {
+                        // A null or empty file list copies nothing, yet the method still reports
+                        // success once the folder exists.
+                        if (installerFiles != null)
+                        {
+                            if (installerFiles.Count > 0)
+                            {
+                                foreach (string item in installerFiles)
+                                {
+                                    #region Copy
+                                    // The streams are closed explicitly rather than by using. If
+                                    // the copy throws, both handles stay open until they are
+                                    // finalized.
+                                    FileStream sourceStream = new FileStream(item, FileMode.Open, FileAccess.Read, FileShare.Read);
+
+                                    // The name is taken after the last backslash. A path with no
+                                    // backslash gives LastIndexOf -1, so the whole string is used.
+                                    string fileName = item.Substring(item.LastIndexOf("\\") + 1);
+                                    string target = targetDirectory + @"\" + fileName; // dir+ filename.exe
+                                    FileStream targetStream = new FileStream(target, FileMode.Create, FileAccess.ReadWrite, FileShare.None); // write to the file
+
+                                    CopyStream(sourceStream, targetStream);
+
+                                    sourceStream.Close();
+                                    targetStream.Close();
+                                    #endregion
+                                    // Archives are unpacked next to the copied zip.
+                                    // ExtractToDirectory throws if an entry already exists, so a
+                                    // rerun without clearing fails here.
+                                    if (fileName.ToLower().EndsWith(".zip"))
+                                    {
+                                        ZipFile.ExtractToDirectory(target, targetDirectory);
+                                    }
+                                    // Only the existence of the copied file is verified, not its
+                                    // size or content.
+                                    if (!File.Exists(target))
+                                    {
+                                        copyFailed = true;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        throw new DirectoryNotFoundException("Failed to create directory - " + targetDirectory);
+                    }
+
+                    // Status becomes true only when every listed file exists at the target. Any
+                    // exception along the way sets Status false and reports its message.
+                    if (!copyFailed)
+                    {
+                        dstatusC.Status = true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                dstatusC.Status = false;
+                dstatusC.Error = ex.Message;
+            }
+            finally
+            {
+                if (networkShare != null)
+                {
+                    var me = networkShare.Disconnect();
+                    networkShare.Dispose();
+                }
+
+                if (impersonation != null)
+                {
+                    var me = impersonation.RevertImpersonation(); // End impersonation
+                    impersonation.ReleaseResources();
+                }
+            }
+            return dstatusC;
+        }
+
+        private void CopyStream(FileStream source, FileStream destination)
+        {
+            try
+            {
+                source.CopyTo(destination);
+            }
+            catch 
+            {
+                throw;
+            }
+        }
+
+    }
+}

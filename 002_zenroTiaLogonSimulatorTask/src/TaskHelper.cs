@@ -1,0 +1,45 @@
+using Microsoft.Win32;
+using System;
+using System.IO;
+
+namespace zenroTia.LogonSimulator.Task
+{
+    class TaskHelper
+    {
+        public static bool CreateRegKey(string path, string key, int value)
+        {
+            try
+            {
+                RegistryKey registryKey = Registry.LocalMachine;
+                RegistryKey registryKey1 = registryKey.OpenSubKey(path, true);
+
+                if (registryKey1 != null)
+                {
+                    // The int goes through decimal, and SetValue with DWord takes it as a 32-bit
+                    // number, so 2 is stored as 2.
+                    registryKey1.SetValue(key, Convert.ToDecimal(value), RegistryValueKind.DWord);
+                    registryKey1.Close();
+                    return true;
+                }
+            }
+            catch{ }
+            return false;
+        }
+
+        public static bool is64BitOS()
+        {
+            try
+            {
+                // The OS counts as 64-bit only if this folder exists on drive C; any error counts
+                // as 32-bit.
+                if (Directory.Exists(@"C:\Program Files (x86)\"))
+                {
+                    return true;
+                }
+                return false;
+            }
+            catch { }
+            return false;
+        }
+    }
+}
