@@ -22,8 +22,8 @@ namespace AgentSetup
                 // console.
                 Console.OutputEncoding = Encoding.UTF8;
 
-                InstallLogger.LogInfo("*************** zenroTia Agent Remote Installation Start *****************");
-                InstallLogger.LogInfo("");
+                ConsoleLogger.LogInfo("*************** zenroTia Agent Remote Installation Start *****************");
+                ConsoleLogger.LogInfo("");
 
                 // Created before the checks so its InstallResult can be logged even when the
                 // version check or initialization fails.
@@ -40,13 +40,13 @@ namespace AgentSetup
                     }
                 }
 
-                InstallLogger.LogInfo("Status: " + obj.InstallResult);
-                InstallLogger.LogInfo("");
-                InstallLogger.LogInfo("*************** zenroTia Agent Remote Installation End *******************");
+                ConsoleLogger.LogInfo("Status: " + obj.InstallResult);
+                ConsoleLogger.LogInfo("");
+                ConsoleLogger.LogInfo("*************** zenroTia Agent Remote Installation End *******************");
             }
             catch (Exception ex)
             {
-                InstallLogger.LogError("Main Exception: " + ex);
+                ConsoleLogger.LogError("Main Exception: " + ex);
             }
         }
 
@@ -90,7 +90,7 @@ namespace AgentSetup
 
                 if (!isPresent)
                 {
-                    InstallLogger.LogError("Missing .NET framework. Please install .NET framework 4.5 or later, and try again.");
+                    ConsoleLogger.LogError("Missing .NET framework. Please install .NET framework 4.5 or later, and try again.");
                     return false;
                 }
 
@@ -102,7 +102,7 @@ namespace AgentSetup
 
         static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            InstallLogger.LogError("Unhandled Exception: " + e);
+            ConsoleLogger.LogError("Unhandled Exception: " + e);
             // Ends the process with exit code 0 after logging.
             Environment.Exit(0);
         }
