@@ -316,11 +316,10 @@ namespace AgentSetup
             {
                 if (logText.ToLower().Contains("resultcode="))
                 {
-                    // With RemoveEmptyEntries, a log that begins with the marker has its value at
-                    // index 0, not 1. Index 1 is then a later section, or there is none and the
-                    // index throws.
+                    // Empty entries are kept, so index 1 is always the text after the first
+                    // marker, also in a log that begins with it.
                     string codeText = logText.ToLower().Split(new string[] { "resultcode=" },
-                        System.StringSplitOptions.RemoveEmptyEntries)[1];
+                        System.StringSplitOptions.None)[1];
 
                     codeText = codeText.Split(new char[] { '\n' })[0];
 
