@@ -16,7 +16,7 @@ shift
 ip link set lo up
 echo "${STANDIN_TTL:-128}" > /proc/sys/net/ipv4/ip_default_ttl
 hosts=$(mktemp)
-printf "127.0.0.1 localhost\n127.0.0.1 %s.standin.local %s\n" "$(hostname)" "$(hostname)" > "$hosts"
+printf "127.0.0.1 localhost\n127.0.0.1 %s.standin.local %s\n" "$(uname -n)" "$(uname -n)" > "$hosts"
 mount --bind "$hosts" /etc/hosts
 nc -lk 127.0.0.1 135 > /dev/null 2>&1 < /dev/null &
 listener=$!
