@@ -48,9 +48,10 @@ namespace Tests
         internal static string CopyRegistry()
         {
             string copy = NewFolder();
-            foreach (string file in Directory.GetFiles(Path.Combine(Root, "stubs", "registry"), "*", SearchOption.AllDirectories))
+            string registry = Path.Combine(Root, "stubs", "registry");
+            foreach (string file in Directory.GetFiles(registry, "*", SearchOption.AllDirectories))
             {
-                string target = copy + file.Substring(Path.Combine(Root, "stubs", "registry").Length);
+                string target = copy + file.Substring(registry.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
