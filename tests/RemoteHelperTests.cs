@@ -29,6 +29,18 @@ namespace Tests
         }
 
         [Fact]
+        public void HelperThatWritesMoreThanAPipeBufferIsNotBlocked()
+        {
+            using (Installation installation = WithHelper())
+            {
+                string setup = installation.Input + "/scripts/setup.bat";
+                File.WriteAllText(setup, "head -c 200000 /dev/zero\n" + File.ReadAllText(setup));
+
+                Assert.Contains("Status: Installed", installation.Run("installagent"));
+            }
+        }
+
+        [Fact]
         public void ResultCodeOfTheLogIsDescribed()
         {
             using (Installation installation = WithHelper("[ResponseResult]\nResultCode=-3\n"))

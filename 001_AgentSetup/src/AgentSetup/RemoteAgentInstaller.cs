@@ -355,6 +355,11 @@ namespace AgentSetup
 
                 bool result = process.Start();
 
+                // Both streams are read while the process runs, so a process that writes more
+                // than a pipe buffer holds is not blocked until the timeout kills it.
+                System.Threading.Tasks.Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> errorTask = process.StandardError.ReadToEndAsync();
+
                 DateTime processStartTime = System.DateTime.UtcNow;
 
                 bool isTimeout = false;
@@ -382,10 +387,8 @@ namespace AgentSetup
                     error = "Timeout";
                 }
 
-                // Both streams are read only after the process has exited or been killed. A
-                // process that fills a pipe buffer before exiting would block until the timeout
-                // kills it.
-                processOutput = process.StandardOutput.ReadToEnd() + "\n " + process.StandardError.ReadToEnd();
+                processOutput = outputTask.Result + "\n " + errorTask.Result;
+                process.Dispose();
             }
             catch (Exception exc)
             {
