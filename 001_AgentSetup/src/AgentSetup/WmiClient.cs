@@ -403,10 +403,10 @@ namespace AgentSetup
                     using (ManagementClass processClass = new ManagementClass(scope, path, getOptions))
                     {
                         ManagementBaseObject inParams = processClass.GetMethodParameters("Create");
-                        // The working directory is taken from the command line as a path, so
-                        // "C:\Agent\setup.exe /q" gives "C:\Agent"; arguments containing a
-                        // backslash change that result.
-                        inParams["CurrentDirectory"] = Path.GetDirectoryName(commandLine);
+                        // The working directory is taken from the executable's path: the quoted
+                        // part of the command line, else the whole line, so "C:\Agent\setup.exe /q"
+                        // gives "C:\Agent"; unquoted arguments containing a backslash change that.
+                        inParams["CurrentDirectory"] = Path.GetDirectoryName(commandLine.StartsWith("\"") ? commandLine.Split('"')[1] : commandLine);
                         inParams["CommandLine"] = commandLine;
 
                         using (ManagementBaseObject outParams = processClass.InvokeMethod("Create", inParams, null))
@@ -556,9 +556,13 @@ namespace AgentSetup
                             {
                                 if (item["started"].Equals(false))
                                 {
-                                    // The WMI return code is not checked, so a service that
-                                    // refuses to start still yields an empty error.
+                                    // A non-zero WMI return code, e.g. for a disabled service, is
+                                    // turned into an exception so the catch reports it as the error.
                                     object startResult = item.InvokeMethod("StartService", null);
+                                    if (Convert.ToInt32(startResult) != 0)
+                                    {
+                                        throw new Exception("Service start failed. Error code: " + startResult);
+                                    }
                                     break;
                                 }
                             }
@@ -596,9 +600,13 @@ namespace AgentSetup
                                 // service is left alone without error.
                                 if (item["started"].Equals(true))
                                 {
-                                    // The return code is ignored here too, and the call does not
-                                    // wait for the service to reach Stopped.
+                                    // A non-zero return code is reported as the error too; the
+                                    // call does not wait for the service to reach Stopped.
                                     object stopResult = item.InvokeMethod("StopService", null);
+                                    if (Convert.ToInt32(stopResult) != 0)
+                                    {
+                                        throw new Exception("Service stop failed. Error code: " + stopResult);
+                                    }
                                     break;
                                 }
                             }
