@@ -212,7 +212,7 @@ namespace AgentSetup
                     if (ipaddress.Contains("."))
                     {
                         int ipAddressString;
-                        return int.TryParse(ipaddress.Replace(".", ""), out ipAddressString);
+                        return ipaddress.Split('.').All(part => int.TryParse(part, out ipAddressString));
                     }
                 }
             }
@@ -605,12 +605,14 @@ namespace AgentSetup
                                             {
                                                 version = (string)profileKey.GetValue("Version", "");                                               
                                                 _frameworkVersions.Add(version);
+                                                profileKey.Dispose();
                                             }                                        
                                         }
                                     }
                                     else {
                                         _frameworkVersions.Add(version);
                                     }
+                                    versionKey.Dispose();
                                 }                                
                             }
                         }                        
