@@ -77,6 +77,7 @@ namespace AgentSetup
                 // seconds.
                 int timeout = 5000;
                 System.Net.NetworkInformation.PingReply reply = pingSender.Send(hostName, timeout);
+                pingSender.Dispose();
 
                 if (reply != null)
                 {
@@ -533,9 +534,7 @@ namespace AgentSetup
                                 foreach (string item in installerFiles)
                                 {
                                     #region Copy
-                                    // The streams are closed explicitly rather than by using. If
-                                    // the copy throws, both handles stay open until they are
-                                    // finalized.
+                                    // The streams are closed by using, also when the copy throws.
                                     FileStream sourceStream = new FileStream(item, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                                     // The name is taken after the last backslash. A path with no
@@ -544,10 +543,11 @@ namespace AgentSetup
                                     string target = targetDirectory + @"\" + fileName; // dir+ filename.exe
                                     FileStream targetStream = new FileStream(target, FileMode.Create, FileAccess.ReadWrite, FileShare.None); // write to the file
 
-                                    CopyStream(sourceStream, targetStream);
-
-                                    sourceStream.Close();
-                                    targetStream.Close();
+                                    using (sourceStream)
+                                    using (targetStream)
+                                    {
+                                        CopyStream(sourceStream, targetStream);
+                                    }
                                     #endregion
                                     // Archives are unpacked next to the copied zip.
                                     // ExtractToDirectory throws if an entry already exists, so a

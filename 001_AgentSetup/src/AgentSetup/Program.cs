@@ -102,7 +102,7 @@ namespace AgentSetup
 
         static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            ConsoleLogger.LogError("Unhandled Exception: " + e);
+            ConsoleLogger.LogError("Unhandled Exception: " + e.ExceptionObject);
             // Ends the process with exit code 0 after logging.
             Environment.Exit(0);
         }

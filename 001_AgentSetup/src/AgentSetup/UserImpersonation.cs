@@ -83,16 +83,18 @@ namespace AgentSetup
             string err = string.Empty;
             try
             {
-                // Both handles are closed before the context is undone. The handle fields are not
-                // reset, so a second call would close the same values again.
+                // Both handles are closed before the context is undone. The handle fields are
+                // reset, so a second call does not close the same values again.
                 if (tokenHandle != IntPtr.Zero)
                 {
                     var ok2 = CloseHandle(tokenHandle);                   
+                    tokenHandle = IntPtr.Zero;
                 }
 
                 if (dupeTokenHandle != IntPtr.Zero)
                 {
                     var ok2 = CloseHandle(dupeTokenHandle);
+                    dupeTokenHandle = IntPtr.Zero;
                 }
 
                 // The context is cleared after Undo, so repeated calls do not undo it twice.
