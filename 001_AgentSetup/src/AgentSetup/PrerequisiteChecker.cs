@@ -12,9 +12,9 @@ namespace AgentSetup
     /// </summary>
     class PrerequisiteChecker
     {
+        private string domain = string.Empty;
         private string userName = string.Empty;
         private string password = string.Empty;
-        private string domainName = string.Empty;
 
         private string remoteOsArchitecture = string.Empty;
 
@@ -27,11 +27,11 @@ namespace AgentSetup
         /// The credentials are kept for the lifetime of the instance and reused by every check that
         /// connects to the host.
         /// </summary>
-        internal PrerequisiteChecker(string domainUserName, string domainpwd, string domainName)
+        internal PrerequisiteChecker(string domain, string userName, string password)
         {
-            userName = domainUserName;
-            password = domainpwd;
-            this.domainName = domainName;
+            this.domain = domain;
+            this.userName = userName;
+            this.password = password;
         }
 
         internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckDnsLookup(string hostName)
@@ -167,7 +167,7 @@ namespace AgentSetup
             try
             {
                 string adminSharedpath = SystemInfo.GetAdminSharePath(hostName);
-                networkShare = new NetworkShare(adminSharedpath, userName, password, domainName);
+                networkShare = new NetworkShare(adminSharedpath, domain, userName, password);
                 string connErr = networkShare.Connect();
                 if (string.IsNullOrEmpty(connErr))
                 {
@@ -180,7 +180,7 @@ namespace AgentSetup
                     dstatusC.Error = connErr;
 
                     impersonation = new UserImpersonation();
-                    string impersonationError = impersonation.ImpersonateUser(userName, password, domainName);
+                    string impersonationError = impersonation.ImpersonateUser(domain, userName, password);
 
                     // The fallback counts only if the share directory is actually visible under
                     // the impersonated identity. A successful logon alone leaves Status false.
@@ -222,7 +222,7 @@ namespace AgentSetup
             zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
             try
             {
-                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
                 string connErr = wmiClient.Connect();
 
                 if (string.IsNullOrEmpty(connErr))
@@ -246,7 +246,7 @@ namespace AgentSetup
             zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
             try
             {
-                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
                 string connErr = wmiClient.Connect();
 
                 if (string.IsNullOrEmpty(connErr))
@@ -279,7 +279,7 @@ namespace AgentSetup
             zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
             try
             {
-                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
                 string connErr = wmiClient.Connect();
 
                 if (string.IsNullOrEmpty(connErr))
@@ -324,7 +324,7 @@ namespace AgentSetup
 
             try
             {
-                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
                 string connErr = wmiClient.Connect();
 
                 if (string.IsNullOrEmpty(connErr))
@@ -371,7 +371,7 @@ namespace AgentSetup
                 // Without a bitness value nothing is compared and no WMI connection is made.
                 if (!string.IsNullOrEmpty(agentBitness))
                 {
-                    WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                    WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
                     string connErr = wmiClient.Connect();
 
                     if (string.IsNullOrEmpty(connErr))
@@ -431,7 +431,7 @@ namespace AgentSetup
 
             try
             {
-                WmiClient wmiClient = new WmiClient(hostName, userName, password, domainName);
+                WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
                 string error = wmiClient.Connect();
                 if (string.IsNullOrEmpty(error))
                 {
@@ -471,7 +471,7 @@ namespace AgentSetup
             try
             {
                 string adminSharedpath = SystemInfo.GetAdminSharePath(hostName);
-                networkShare = new NetworkShare(adminSharedpath, userName, password, domainName);
+                networkShare = new NetworkShare(adminSharedpath, domain, userName, password);
                 string connErr = networkShare.Connect();
                 if (string.IsNullOrEmpty(connErr))
                 {
@@ -485,7 +485,7 @@ namespace AgentSetup
                     dstatusC.Error = connErr;
 
                     impersonation = new UserImpersonation();
-                    string impersonationError = impersonation.ImpersonateUser(userName, password, domainName);
+                    string impersonationError = impersonation.ImpersonateUser(domain, userName, password);
 
                     if (string.IsNullOrEmpty(impersonationError)) // When Impersonation succeeded
                     {

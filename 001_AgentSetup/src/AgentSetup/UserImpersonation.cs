@@ -49,14 +49,14 @@ namespace AgentSetup
         /// <summary>
         /// Returns an empty string on success, and otherwise the system error text.
         /// </summary>
-        internal string ImpersonateUser(string loginUser, string loginDomain, string loginPwd)
+        internal string ImpersonateUser(string loginDomain, string loginUser, string loginPwd)
         {
             string err = string.Empty;
             try
             {
                 // An interactive logon yields a primary token, which DuplicateToken turns into an
                 // impersonation token for the current thread.
-                if (LogonUser(loginDomain, loginUser, loginPwd, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out tokenHandle) && tokenHandle != IntPtr.Zero)
+                if (LogonUser(loginUser, loginDomain, loginPwd, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out tokenHandle) && tokenHandle != IntPtr.Zero)
                 {
                     if (DuplicateToken(tokenHandle, (int)(ImpersonationLevel2.Impersonation), ref dupeTokenHandle) && dupeTokenHandle != IntPtr.Zero)
                     {
