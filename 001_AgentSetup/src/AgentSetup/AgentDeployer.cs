@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using zenroTia.Agent.Installer;
 namespace AgentSetup
 {
 	internal class AgentDeployer
@@ -161,7 +162,7 @@ namespace AgentSetup
 			try
 			{
 				PrerequisiteChecker checker = new PrerequisiteChecker(domain, this.userName, this.password);
-				zenroTia.Agent.Installer.AgentPrerequisiteStatus status = checker.CheckTcpWindowsHost(this.ipOrHostName, this.rpcPort);
+				AgentPrerequisiteStatus status = checker.CheckTcpWindowsHost(this.ipOrHostName, this.rpcPort);
 				if (status.Status)
 				{
 					ConsoleLogger.LogInfo("Machine accessible.");
@@ -346,7 +347,7 @@ namespace AgentSetup
 				}
 				// The folder name and setup script name must match those used when the files were
 				// copied. Otherwise the remote setup cannot find its files.
-				zenroTia.Agent.Installer.AgentControlStatus agentControlStatus = installer.InstallAgent(this.ipOrHostName, this.installerFolderName, this.setupScriptName, this.adminSharePath, this.scriptLocation, this.osArchitecture, isLocalMachine);
+				AgentControlStatus agentControlStatus = installer.InstallAgent(this.ipOrHostName, this.installerFolderName, this.setupScriptName, this.adminSharePath, this.scriptLocation, this.osArchitecture, isLocalMachine);
 				if (agentControlStatus.Status)
 				{
 					// A successful setup call alone does not count as installed. The agent service
@@ -383,7 +384,7 @@ namespace AgentSetup
 			try
 			{
 				PrerequisiteChecker checker = new PrerequisiteChecker(this.domain, this.userName, this.password);
-				zenroTia.Agent.Installer.AgentPrerequisiteStatus status = checker.CheckTcpWindowsHost(this.ipOrHostName, this.rpcPort);
+				AgentPrerequisiteStatus status = checker.CheckTcpWindowsHost(this.ipOrHostName, this.rpcPort);
 				if (status.Status)
 				{
 					ConsoleLogger.LogInfo("Machine accessible.");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Security.Principal;
 using System.IO;
 using System.IO.Compression;
+using zenroTia.Agent.Installer;
 
 namespace AgentSetup
 {
@@ -34,9 +35,9 @@ namespace AgentSetup
             this.password = password;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckDnsLookup(string hostName)
+        internal AgentPrerequisiteStatus CheckDnsLookup(string hostName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
             try
             {
                 string info = string.Empty;
@@ -46,29 +47,29 @@ namespace AgentSetup
                 {
                     if (!string.IsNullOrEmpty(info))
                     {
-                        dstatusC.Status = true;
-                        dstatusC.Info = info;
+                        status.Status = true;
+                        status.Info = info;
                     }
                     else
                     {
-                        dstatusC.Error = "DNS lookup failed.";
+                        status.Error = "DNS lookup failed.";
                     }
                 }
                 else
                 {
-                    dstatusC.Error = "DNS lookup failed.";
+                    status.Error = "DNS lookup failed.";
                 }
             }
             catch (Exception ex)
             {
-                dstatusC.Error = "DNS lookup failed. \n" + ex.Message;
+                status.Error = "DNS lookup failed. \n" + ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckPingReachable(string hostName)
+        internal AgentPrerequisiteStatus CheckPingReachable(string hostName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC= new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
 
             try
             {
@@ -91,41 +92,41 @@ namespace AgentSetup
                             // Windows. For example, 128 passes, and 120 passes after eight hops.
                             if (ttl > 64 && ttl <= 128)
                             {
-                                dstatusC.Status = true;
+                                status.Status = true;
                             }
                             else
                             {
-                                dstatusC.Error = "Only Windows servers are supported for agent installation.";
+                                status.Error = "Only Windows servers are supported for agent installation.";
                             }
                         }
                         else
                         {
                             // Without reply options the TTL cannot be checked, so a successful
                             // ping counts as reachable.
-                            dstatusC.Status = true;
+                            status.Status = true;
                         }
                     }
                     else
                     {
-                        dstatusC.Error = reply.Status.ToString();
+                        status.Error = reply.Status.ToString();
                     }
                 }
                 else
                 {
-                    dstatusC.Error = reply.Status.ToString();
+                    status.Error = reply.Status.ToString();
                 }
 
             }
             catch (Exception Ex)
             {
-                dstatusC.Error = Ex.Message;
+                status.Error = Ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckTcpWindowsHost(string hostName, int port)
+        internal AgentPrerequisiteStatus CheckTcpWindowsHost(string hostName, int port)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
             string notWindowsMessage = "Only Windows computers/hosts are supported for agent installation.";
 
             try
@@ -142,25 +143,25 @@ namespace AgentSetup
                         int ttl = testTcpClient.Client.Ttl;
                         if (ttl > 64 && ttl <= 128)
                         {
-                            dstatusC.Status = true;
+                            status.Status = true;
                         }
                         else
                         {
-                            dstatusC.Error = notWindowsMessage;
+                            status.Error = notWindowsMessage;
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                dstatusC.Error = ex.Message;
+                status.Error = ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckNetworkShareAccess(string hostName)
+        internal AgentPrerequisiteStatus CheckNetworkShareAccess(string hostName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
 
             NetworkShare networkShare = null;
             UserImpersonation impersonation = null;
@@ -171,13 +172,13 @@ namespace AgentSetup
                 string connErr = networkShare.Connect();
                 if (string.IsNullOrEmpty(connErr))
                 {
-                    dstatusC.Status = true;
+                    status.Status = true;
                 }
                 else
                 {
                     // The connection error is kept unless the fallback below proves the share
                     // readable, and then it is cleared.
-                    dstatusC.Error = connErr;
+                    status.Error = connErr;
 
                     impersonation = new UserImpersonation();
                     string impersonationError = impersonation.ImpersonateUser(domain, userName, password);
@@ -188,15 +189,15 @@ namespace AgentSetup
                     {
                         if (Directory.Exists(adminSharedpath))
                         {
-                            dstatusC.Status = true;
-                            dstatusC.Error = string.Empty;
+                            status.Status = true;
+                            status.Error = string.Empty;
                         }
                     }
                 }
             }
             catch (Exception Ex)
             {
-                dstatusC.Error = Ex.Message;
+                status.Error = Ex.Message;
             }
             finally
             {
@@ -214,12 +215,12 @@ namespace AgentSetup
                     impersonation.ReleaseResources();
                 }
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteConnection(string hostName)
+        internal AgentPrerequisiteStatus CheckRemoteConnection(string hostName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
             try
             {
                 WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
@@ -227,23 +228,23 @@ namespace AgentSetup
 
                 if (string.IsNullOrEmpty(connErr))
                 {
-                    dstatusC.Status = true;
+                    status.Status = true;
                 }
                 else
                 {
-                    dstatusC.Error = connErr;
+                    status.Error = connErr;
                 }
             }
             catch(Exception Ex)
             {
-                dstatusC.Error = Ex.Message;
+                status.Error = Ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteSystemMatch(string hostName, string serviceName)
+        internal AgentPrerequisiteStatus CheckRemoteSystemMatch(string hostName, string serviceName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
             try
             {
                 WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
@@ -255,28 +256,28 @@ namespace AgentSetup
                     // from a connection failure, where Error is set.
                     if (wmiClient.ServiceExists(serviceName))
                     {
-                        dstatusC.Status = true;
+                        status.Status = true;
                     }
                     else
                     {
-                        dstatusC.Status = false;
+                        status.Status = false;
                     }
                 }
                 else
                 {
-                    dstatusC.Error = connErr;
+                    status.Error = connErr;
                 }
             }
             catch (Exception Ex)
             {
-                dstatusC.Error = Ex.Message;
+                status.Error = Ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteOperatingSystem(string hostName)
+        internal AgentPrerequisiteStatus CheckRemoteOperatingSystem(string hostName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
             try
             {
                 WmiClient wmiClient = new WmiClient(hostName, domain, userName, password);
@@ -292,35 +293,35 @@ namespace AgentSetup
                         // even when the call itself reported no error.
                         if (osArchitecture != null && osArchitecture.ToLower() != "unknown")
                         {
-                            dstatusC.Status = true;
-                            dstatusC.Info = osArchitecture;
+                            status.Status = true;
+                            status.Info = osArchitecture;
                         }
                         else
                         {
-                            dstatusC.Error = "Unknown Error.";
+                            status.Error = "Unknown Error.";
                         }
                     }
                     else
                     {
-                        dstatusC.Error = error;
+                        status.Error = error;
                     }
                 }
                 else
                 {
-                    dstatusC.Error = connErr;
+                    status.Error = connErr;
                 }
             }
             catch(Exception Ex)
             {
-                dstatusC.Status = false;
-                dstatusC.Error = Ex.Message;
+                status.Status = false;
+                status.Error = Ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckRemoteOperatingSystemName(string hostName)
+        internal AgentPrerequisiteStatus CheckRemoteOperatingSystemName(string hostName)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
 
             try
             {
@@ -335,36 +336,36 @@ namespace AgentSetup
                     {
                         if (osCaption != null && osCaption.ToLower() != "unknown")
                         {
-                            dstatusC.Status = true;
-                            dstatusC.Info = osCaption;
+                            status.Status = true;
+                            status.Info = osCaption;
                         }
                         else
                         {
-                            dstatusC.Error = "Unknown Error.";
+                            status.Error = "Unknown Error.";
                         }
                     }
                     else
                     {
-                        dstatusC.Error = error;
+                        status.Error = error;
                     }
 
                 }
                 else
                 {
-                    dstatusC.Error = connErr;
+                    status.Error = connErr;
                 }
             }
             catch (Exception Ex)
             {
-                dstatusC.Status = false;
-                dstatusC.Error = Ex.Message;
+                status.Status = false;
+                status.Error = Ex.Message;
             }
-            return dstatusC;
+            return status;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CheckAgentBitness(string hostName, string agentBitness)
+        internal AgentPrerequisiteStatus CheckAgentBitness(string hostName, string agentBitness)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
 
             try
             {
@@ -389,39 +390,39 @@ namespace AgentSetup
                                 // use the same text WMI returns for the architecture.
                                 if (agentBitness.Equals(osArchitecture))
                                 {
-                                    dstatusC.Status = true;
+                                    status.Status = true;
                                 }
                                 else
                                 {
-                                    dstatusC.Error = "We can't install the " + agentBitness + "-bit version of zenroTia agent on " + osArchitecture + "-bit Windows operating system.";
+                                    status.Error = "We can't install the " + agentBitness + "-bit version of zenroTia agent on " + osArchitecture + "-bit Windows operating system.";
                                 }
                             }
                             else
                             {
-                                dstatusC.Error = "Unknown Error.";
+                                status.Error = "Unknown Error.";
                             }
                         }
                         else
                         {
-                            dstatusC.Error = error;
+                            status.Error = error;
                         }                    
                     }
                     else
                     {
-                        dstatusC.Error = connErr;
+                        status.Error = connErr;
                     }
                 }
                 else
                 {
-                    dstatusC.Error = "Invalid zenroTia Agent bit";
+                    status.Error = "Invalid zenroTia Agent bit";
                 }
             }
             catch (Exception Ex)
             {
-                dstatusC.Status = false;
-                dstatusC.Error = Ex.Message;
+                status.Status = false;
+                status.Error = Ex.Message;
             }
-            return dstatusC;
+            return status;
         }
         internal string GetAdminShareLocalPath(string hostName)
         {
@@ -435,7 +436,7 @@ namespace AgentSetup
                 string error = wmiClient.Connect();
                 if (string.IsNullOrEmpty(error))
                 {
-                    System.Collections.Generic.Dictionary<string, string> sharePaths = new System.Collections.Generic.Dictionary<string, string>();
+                    Dictionary<string, string> sharePaths = new Dictionary<string, string>();
                     string shareError = wmiClient.GetSharePaths(out sharePaths);
                     if (string.IsNullOrEmpty(shareError))
                     {
@@ -461,9 +462,9 @@ namespace AgentSetup
             return localPath;
         }
 
-        internal zenroTia.Agent.Installer.AgentPrerequisiteStatus CopyInstallerFiles(List<string> installerFiles, string hostName, string targetFolderName, bool clearExisting)
+        internal AgentPrerequisiteStatus CopyInstallerFiles(List<string> installerFiles, string hostName, string targetFolderName, bool clearExisting)
         {
-            zenroTia.Agent.Installer.AgentPrerequisiteStatus dstatusC = new zenroTia.Agent.Installer.AgentPrerequisiteStatus();
+            AgentPrerequisiteStatus status = new AgentPrerequisiteStatus();
 
             NetworkShare networkShare = null;
             UserImpersonation impersonation = null;
@@ -482,7 +483,7 @@ namespace AgentSetup
                 }
                 else
                 {
-                    dstatusC.Error = connErr;
+                    status.Error = connErr;
 
                     impersonation = new UserImpersonation();
                     string impersonationError = impersonation.ImpersonateUser(domain, userName, password);
@@ -494,7 +495,7 @@ namespace AgentSetup
                             updatedSomeFiles = true;
                             // The earlier connection error is cleared so that a successful copy
                             // through impersonation reports no error.
-                            dstatusC.Error = string.Empty;
+                            status.Error = string.Empty;
                         }
                     }
                 }
@@ -575,14 +576,14 @@ namespace AgentSetup
                     // exception along the way sets Status false and reports its message.
                     if (!copyFailed)
                     {
-                        dstatusC.Status = true;
+                        status.Status = true;
                     }
                 }
             }
             catch (Exception ex)
             {
-                dstatusC.Status = false;
-                dstatusC.Error = ex.Message;
+                status.Status = false;
+                status.Error = ex.Message;
             }
             finally
             {
@@ -598,7 +599,7 @@ namespace AgentSetup
                     impersonation.ReleaseResources();
                 }
             }
-            return dstatusC;
+            return status;
         }
 
         private void CopyStream(FileStream source, FileStream destination)
