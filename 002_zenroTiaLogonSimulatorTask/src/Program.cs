@@ -25,10 +25,10 @@ namespace zenroTia.LogonSimulator.Task
             // key counts as failure, not as a key to create.
             bool result = TaskHelper.CreateRegKey(pathWithOutWOW6432Node, key, value);
             // On a 32-bit system there is no WOW6432Node view, so the second write counts as done.
-            bool result1 = TaskHelper.is64BitOS() ? TaskHelper.CreateRegKey(pathWithWOW6432Node, key, value) : true;
+            bool resultWithWOW6432Node = TaskHelper.is64BitOS() ? TaskHelper.CreateRegKey(pathWithWOW6432Node, key, value) : true;
 
             // Success needs both views written; a failure in either one gives the failed status.
-            if (result && result1)
+            if (result && resultWithWOW6432Node)
             {
                 Console.Write("\n");
                 showSuccessMsg("STATUS: Successful");

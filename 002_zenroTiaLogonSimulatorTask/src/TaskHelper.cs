@@ -11,14 +11,14 @@ namespace zenroTia.LogonSimulator.Task
             try
             {
                 RegistryKey registryKey = Registry.LocalMachine;
-                RegistryKey registryKey1 = registryKey.OpenSubKey(path, true);
+                RegistryKey subKey = registryKey.OpenSubKey(path, true);
 
-                if (registryKey1 != null)
+                if (subKey != null)
                 {
                     // The int goes through decimal, and SetValue with DWord takes it as a 32-bit
                     // number, so 2 is stored as 2.
-                    registryKey1.SetValue(key, Convert.ToDecimal(value), RegistryValueKind.DWord);
-                    registryKey1.Close();
+                    subKey.SetValue(key, Convert.ToDecimal(value), RegistryValueKind.DWord);
+                    subKey.Close();
                     return true;
                 }
             }

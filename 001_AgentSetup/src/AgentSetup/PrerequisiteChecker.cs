@@ -468,7 +468,7 @@ namespace AgentSetup
 
             NetworkShare networkShare = null;
             UserImpersonation impersonation = null;
-            bool updatedSomeFiles = false;
+            bool shareAvailable = false;
             try
             {
                 string adminSharedpath = SystemInfo.GetAdminSharePath(hostName);
@@ -476,10 +476,9 @@ namespace AgentSetup
                 string connErr = networkShare.Connect();
                 if (string.IsNullOrEmpty(connErr))
                 {
-                    // The flag means the share is usable, and files are only touched when it is
-                    // set. If both connection attempts fail, the method returns with the
-                    // connection error and Status false.
-                    updatedSomeFiles = true;
+                    // Files are only touched when the share is available. If both connection
+                    // attempts fail, the method returns with the connection error and Status false.
+                    shareAvailable = true;
                 }
                 else
                 {
@@ -492,7 +491,7 @@ namespace AgentSetup
                     {
                         if (Directory.Exists(adminSharedpath))
                         {
-                            updatedSomeFiles = true;
+                            shareAvailable = true;
                             // The earlier connection error is cleared so that a successful copy
                             // through impersonation reports no error.
                             status.Error = string.Empty;
@@ -500,7 +499,7 @@ namespace AgentSetup
                     }
                 }
 
-                if (updatedSomeFiles)
+                if (shareAvailable)
                 {
                     // The target folder lives directly under the admin share. For example, host
                     // "srv1" with folder "Agent" gives the admin share path followed by "\Agent".

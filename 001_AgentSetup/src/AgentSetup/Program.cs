@@ -27,20 +27,20 @@ namespace AgentSetup
 
                 // Created before the checks so its InstallResult can be logged even when the
                 // version check or initialization fails.
-                AgentDeployer obj = new AgentDeployer();
+                AgentDeployer deployer = new AgentDeployer();
 
                 if (IsDotNetVersionSupported())
                 {
                     AgentArguments arguments = new AgentArguments(args);
 
                     // Execute runs only when the parsed arguments are accepted.
-                    if (obj.Initialize(arguments))
+                    if (deployer.Initialize(arguments))
                     {
-                        obj.Execute();
+                        deployer.Execute();
                     }
                 }
 
-                ConsoleLogger.LogInfo("Status: " + obj.InstallResult);
+                ConsoleLogger.LogInfo("Status: " + deployer.InstallResult);
                 ConsoleLogger.LogInfo("");
                 ConsoleLogger.LogInfo("*************** zenroTia Agent Remote Installation End *******************");
             }

@@ -115,9 +115,9 @@ namespace AgentSetup
         }
 
         /// <summary>
-        /// There are two ways to install. Without the local fallback, the setup is started through
-        /// WMI and the log is polled. With the fallback, the helper tool runs the setup and the log
-        /// is read once afterwards. In both, a log resultcode of 0 means success.
+        /// There are two ways to install. On another machine, the setup is started through WMI and
+        /// the log is polled. On this machine, the helper tool runs the setup and the log is read
+        /// once afterwards. In both, a log resultcode of 0 means success.
         /// </summary>
         internal AgentControlStatus InstallAgent(string machineName,
                             string folderName,
@@ -125,13 +125,13 @@ namespace AgentSetup
                             string profilePath,
                             string toolsPath,
                             string architecture,
-                            bool UsedLocalFallback)
+                            bool isLocalMachine)
         {
             AgentControlStatus _status = new AgentControlStatus();
 
             try
             {
-                if (!UsedLocalFallback)
+                if (!isLocalMachine)
                 {
                         WmiClient _agentManager = new WmiClient(machineName,
                                                                 _domain,
@@ -163,14 +163,14 @@ namespace AgentSetup
 
                                     if (elapsedTime.TotalSeconds <= _setupTimeoutSeconds)
                                     {
-                                        string networkPath = string.Empty;
+                                        string logText = string.Empty;
                                         errorMessage = ReadLog(machineName,
-                                            folderName, _logFileName, out networkPath);
+                                            folderName, _logFileName, out logText);
 
                                         // Agent service installation validation.
                                         if (string.IsNullOrEmpty(errorMessage))
                                         {
-                                            int? result = ParseResultCode(networkPath);
+                                            int? result = ParseResultCode(logText);
 
                                             if (!result.HasValue)
                                             {
@@ -258,13 +258,13 @@ namespace AgentSetup
                     // stdout or stderr, in any case, is treated as a failed run.
                     if (string.IsNullOrEmpty(runError) && !processOutput.ToLower().Contains("failed"))
                     {
-                        string networkPath = string.Empty;
+                        string logText = string.Empty;
                         string readError = ReadLog(machineName,
-                            folderName, _logFileName, out networkPath);
+                            folderName, _logFileName, out logText);
 
                         if (string.IsNullOrEmpty(readError))
                         {
-                            int? resultCode = ParseResultCode(networkPath);
+                            int? resultCode = ParseResultCode(logText);
 
                             if (!resultCode.HasValue)
                             {

@@ -203,16 +203,16 @@ namespace AgentSetup
             return ipAddress;
         }
 
-        internal static bool IsVersionString(string ipaddress)
+        internal static bool IsVersionString(string version)
         {
             try
             {
-                if (!string.IsNullOrEmpty(ipaddress))
+                if (!string.IsNullOrEmpty(version))
                 {              
-                    if (ipaddress.Contains("."))
+                    if (version.Contains("."))
                     {
-                        int ipAddressString;
-                        return ipaddress.Split('.').All(part => int.TryParse(part, out ipAddressString));
+                        int number;
+                        return version.Split('.').All(part => int.TryParse(part, out number));
                     }
                 }
             }
@@ -597,9 +597,9 @@ namespace AgentSetup
                                     // without a value adds an empty string.
                                     if (string.IsNullOrEmpty(version))
                                     {
-                                        foreach (string profileKeyName3 in versionKey.GetSubKeyNames())
+                                        foreach (string profileKeyName in versionKey.GetSubKeyNames())
                                         {
-                                            RegistryKey profileKey = versionKey.OpenSubKey(profileKeyName3);
+                                            RegistryKey profileKey = versionKey.OpenSubKey(profileKeyName);
 
                                             if (profileKey != null)
                                             {

@@ -21,7 +21,7 @@ namespace AgentSetup
         const int LOGON32_PROVIDER_WINNT50 = 3;
         WindowsImpersonationContext impersonationContext;
 
-        enum ImpersonationLevel2
+        enum SecurityImpersonationLevel
         {
             Anonymous,
             Identification,
@@ -58,7 +58,7 @@ namespace AgentSetup
                 // impersonation token for the current thread.
                 if (LogonUser(loginUser, loginDomain, loginPwd, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out tokenHandle) && tokenHandle != IntPtr.Zero)
                 {
-                    if (DuplicateToken(tokenHandle, (int)(ImpersonationLevel2.Impersonation), ref dupeTokenHandle) && dupeTokenHandle != IntPtr.Zero)
+                    if (DuplicateToken(tokenHandle, (int)SecurityImpersonationLevel.Impersonation, ref dupeTokenHandle) && dupeTokenHandle != IntPtr.Zero)
                     {
                         // Impersonation applies to the calling thread until RevertImpersonation
                         // undoes it.

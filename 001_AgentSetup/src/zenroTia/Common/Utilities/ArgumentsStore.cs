@@ -140,11 +140,11 @@ namespace zenroTia.Common.Utilities
                     return true;
                 }
 
-                string keyWithLoosedLeadingPattern = LoseKeyLeadingPattern(key);
+                string keyWithLostLeadingPattern = LoseKeyLeadingPattern(key);
 
-                if (values.ContainsKey(keyWithLoosedLeadingPattern))
+                if (values.ContainsKey(keyWithLostLeadingPattern))
                 {
-                    finalKey = keyWithLoosedLeadingPattern;
+                    finalKey = keyWithLostLeadingPattern;
                     return true;
                 }
             }
