@@ -44,11 +44,10 @@ namespace zenroTia.LogonSimulator.Task
 
         private static void startMsg()
         {
-            string str = @"-------------------------------------------------------------
+            Console.Write(@"-------------------------------------------------------------
 zenroTia Enterprise Logon Simulator – RDP Session Interactive Task
 -------------------------------------------------------------
-";
-            Console.Write(str);
+");
         }
 
         private static void clearCmd()

@@ -15,9 +15,7 @@ namespace zenroTia.LogonSimulator.Task
 
                 if (subKey != null)
                 {
-                    // The int goes through decimal, and SetValue with DWord takes it as a 32-bit
-                    // number, so 2 is stored as 2.
-                    subKey.SetValue(key, Convert.ToDecimal(value), RegistryValueKind.DWord);
+                    subKey.SetValue(key, value, RegistryValueKind.DWord);
                     subKey.Close();
                     return true;
                 }

@@ -205,13 +205,13 @@ namespace AgentSetup
                 // is reverted, and the results of both calls are ignored.
                 if (networkShare != null)
                 {
-                    var me = networkShare.Disconnect();
+                    networkShare.Disconnect();
                     networkShare.Dispose();
                 }
 
                 if (impersonation != null)
                 {
-                    var me = impersonation.RevertImpersonation(); // End impersonation
+                    impersonation.RevertImpersonation(); // End impersonation
                     impersonation.ReleaseResources();
                 }
             }
@@ -506,7 +506,7 @@ namespace AgentSetup
                     string targetDirectory = adminSharedpath + @"\" + targetFolderName;
                     if (!Directory.Exists(targetDirectory))
                     {
-                        DirectoryInfo dirIns = Directory.CreateDirectory(targetDirectory);
+                        Directory.CreateDirectory(targetDirectory);
                     }
                     else
                     {
@@ -515,8 +515,7 @@ namespace AgentSetup
                         // with FileMode.Create.
                         if (clearExisting)
                         {
-                            var cleared = SystemInfo.ClearDirectory(targetDirectory);
-                            // remove existing everything       
+                            SystemInfo.ClearDirectory(targetDirectory); // remove existing everything
                         }
                     }
 
@@ -588,13 +587,13 @@ namespace AgentSetup
             {
                 if (networkShare != null)
                 {
-                    var me = networkShare.Disconnect();
+                    networkShare.Disconnect();
                     networkShare.Dispose();
                 }
 
                 if (impersonation != null)
                 {
-                    var me = impersonation.RevertImpersonation(); // End impersonation
+                    impersonation.RevertImpersonation(); // End impersonation
                     impersonation.ReleaseResources();
                 }
             }

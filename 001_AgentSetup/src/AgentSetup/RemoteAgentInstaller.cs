@@ -353,7 +353,7 @@ namespace AgentSetup
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.RedirectStandardError = true;
 
-                bool result = process.Start();
+                process.Start();
 
                 // Both streams are read while the process runs, so a process that writes more
                 // than a pipe buffer holds is not blocked until the timeout kills it.

@@ -87,13 +87,13 @@ namespace AgentSetup
                 // reset, so a second call does not close the same values again.
                 if (tokenHandle != IntPtr.Zero)
                 {
-                    var ok2 = CloseHandle(tokenHandle);                   
+                    CloseHandle(tokenHandle);
                     tokenHandle = IntPtr.Zero;
                 }
 
                 if (dupeTokenHandle != IntPtr.Zero)
                 {
-                    var ok2 = CloseHandle(dupeTokenHandle);
+                    CloseHandle(dupeTokenHandle);
                     dupeTokenHandle = IntPtr.Zero;
                 }
 

@@ -76,8 +76,7 @@ namespace AgentSetup
                     fullUserName = string.Format("{0}\\{1}", domain, userName);
                 else
                     fullUserName = userName;
-                string user = fullUserName;
-                options.Username = user;
+                options.Username = fullUserName;
                 options.Password = password;
                 // Impersonate and enabled privileges are needed for the remote
                 // Win32_Process.Create and service control calls made later.
