@@ -247,15 +247,9 @@ namespace AgentSetup
 																return result;
 															}
 														}
-														ConsoleLogger.LogError(string.Concat(new string[]
-														{
-															"eG Agent installation files could not be copied to the target server. Windows eG Agent ",
-															this.osArchitecture.Equals("x64") ? "64 bit" : "32 bit",
-															" files are not available in '",
-															this.agentLocation,
-															"' location.",
-															packageError
-														}));
+														ConsoleLogger.LogError("eG Agent installation files could not be copied to the target server. Windows eG Agent " +
+															(this.osArchitecture.Equals("x64") ? "64 bit" : "32 bit") +
+															" files are not available in '" + this.agentLocation + "' location." + packageError);
 													}
 													else
 													{
@@ -332,19 +326,11 @@ namespace AgentSetup
 			try
 			{
 				RemoteAgentInstaller installer = new RemoteAgentInstaller(this.domain, this.userName, this.password);
-				bool isLocalMachine;
 				// The target counts as local only when its resolved name begins with the local
 				// host name followed by a dot. For example, local "web01" and resolved
 				// "web01.corp.local" give true. A resolved name with no domain suffix, such as
 				// "web01", gives false.
-				if (!SystemInfo.ResolveHostName(this.ipOrHostName).ToLower().StartsWith(this.localHostName.ToLower() + "."))
-				{
-					isLocalMachine = false;
-				}
-				else
-				{
-					isLocalMachine = true;
-				}
+				bool isLocalMachine = SystemInfo.ResolveHostName(this.ipOrHostName).ToLower().StartsWith(this.localHostName.ToLower() + ".");
 				// The folder name and setup script name must match those used when the files were
 				// copied. Otherwise the remote setup cannot find its files.
 				AgentControlStatus agentControlStatus = installer.InstallAgent(this.ipOrHostName, this.installerFolderName, this.setupScriptName, this.adminSharePath, this.scriptLocation, this.osArchitecture, isLocalMachine);
